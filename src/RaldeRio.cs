@@ -28,7 +28,6 @@ namespace NinjaTrader.NinjaScript.PerformanceMetrics
 }
 namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
 {
-	enum DiagCategory { NTApi, HDS, FileIO, Settings, License, Connection, UI, Probe, Internal }
 	static class LicenseLimits { public const int FreeMaxInstruments = 1, FreeMaxDays = 2;
 	}
 }

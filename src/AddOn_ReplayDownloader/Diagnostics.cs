@@ -8,7 +8,8 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
 {
 	internal enum DiagCategory
 	{
-		Settings, Network, Orchestration, Verification, License, Marketplace, Lifecycle, Catalog
+		Settings, Network, Orchestration, Verification, License, Marketplace, Lifecycle, Catalog,
+		NTApi, HDS, FileIO, Connection, UI, Probe, Internal
 	}
 
 	internal class DiagEntry
