@@ -38,7 +38,11 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
 					var text = File.ReadAllText(path);
 					Diagnostics.Log(DiagCategory.Settings, "Load", "loaded settings", path + " · " + text.Length + " bytes");
 					var ser = new JavaScriptSerializer();
-					return ser.Deserialize<DownloaderSettings>(text) ?? new DownloaderSettings();
+					var loaded = ser.Deserialize<DownloaderSettings>(text) ?? new DownloaderSettings();
+					// JavaScriptSerializer returns DateTimes in UTC; the pickers work in local dates.
+					loaded.From = loaded.From.ToLocalTime();
+					loaded.To   = loaded.To.ToLocalTime();
+					return loaded;
 				}
 				Diagnostics.Log(DiagCategory.Settings, "Load", "no settings file — using defaults", path);
 			}

@@ -41,6 +41,9 @@ public class DownloaderSettingsTests : IDisposable
         Assert.Equal(saved.DisabledInstruments, loaded.DisabledInstruments);
         Assert.Equal(saved.From, loaded.From);
         Assert.Equal(saved.To, loaded.To);
+        // JavaScriptSerializer gives dates back in UTC; east of UTC they would come back a day early.
+        Assert.Equal(DateTimeKind.Local, loaded.From.Kind);
+        Assert.Equal(DateTimeKind.Local, loaded.To.Kind);
         Assert.True(loaded.SkipOnlyIfFullyCovered);
         Assert.True(loaded.ParallelDownloads);
     }
