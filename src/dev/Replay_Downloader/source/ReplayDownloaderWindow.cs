@@ -152,6 +152,34 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
             Grid.SetColumn(statusInner, 0);
             statusHeader.Children.Add(statusInner);
 
+            // License pill (top-right): dot + label, filled in by UpdateLicenseStateUI.
+            licensePillDot = new Ellipse
+            {
+                Width  = 8,
+                Height = 8,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            licensePill = new TextBlock
+            {
+                FontSize          = 11,
+                FontWeight        = FontWeights.SemiBold,
+                Margin            = new Thickness(6, 0, 0, 0),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            var pillInner = new StackPanel { Orientation = Orientation.Horizontal };
+            pillInner.Children.Add(licensePillDot);
+            pillInner.Children.Add(licensePill);
+            licensePillContainer = new Border
+            {
+                BorderThickness   = new Thickness(1),
+                CornerRadius      = new CornerRadius(10),
+                Padding           = new Thickness(10, 3, 10, 3),
+                VerticalAlignment = VerticalAlignment.Center,
+                Child             = pillInner
+            };
+            Grid.SetColumn(licensePillContainer, 1);
+            statusHeader.Children.Add(licensePillContainer);
+
             Grid.SetRow(statusHeader, 0);
             root.Children.Add(statusHeader);
 
