@@ -86,7 +86,7 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
 						if (isOld)
 						{
 							toolsMenu.Items.RemoveAt(i);
-							if (i > 0 && toolsMenu.Items[i - 1] is Separator) toolsMenu.Items.RemoveAt(i - 1);
+							if (i > 0 && toolsMenu.Items[i - 1] is Separator) { toolsMenu.Items.RemoveAt(i - 1); i--; }
 						}
 					}
 				}
