@@ -1428,9 +1428,10 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
 
             // Start only when connected. While a run is active the button
             // (now "Stop") stays available so a user can back out regardless
-            // of post-Start connection blips.
+            // of post-Start connection blips; once stopping, it stays disabled
+            // until the run has ended.
             bool running = cts != null && !cts.IsCancellationRequested;
-            startBtn.IsEnabled = connected || running;
+            startBtn.IsEnabled = cts == null ? connected : running;
             isConnected = connected;
         }
 
