@@ -347,11 +347,11 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
             body.Visibility = initiallyCollapsed ? Visibility.Collapsed : Visibility.Visible;
             headerHit.MouseLeftButtonUp += (s, e) =>
             {
-                bool wasCollapsed = body.Visibility == Visibility.Visible;
-                body.Visibility = wasCollapsed ? Visibility.Collapsed : Visibility.Visible;
-                chevron.Text = wasCollapsed ? "▸" : "▾";
-                headerHit.Margin = new Thickness(0, 0, 0, wasCollapsed ? 0 : 10);
-                onToggle?.Invoke(wasCollapsed);
+                bool collapsing = body.Visibility == Visibility.Visible;
+                body.Visibility = collapsing ? Visibility.Collapsed : Visibility.Visible;
+                chevron.Text = collapsing ? "▸" : "▾";
+                headerHit.Margin = new Thickness(0, 0, 0, collapsing ? 0 : 10);
+                onToggle?.Invoke(collapsing);
             };
             stack.Children.Add(headerHit);
             stack.Children.Add(body);
