@@ -368,7 +368,15 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
                 tcs.TrySetResult(new CallbackResult { Code = err, Message = msg ?? "" });
             };
 
-            requestMethod.Invoke(hdsClient, new object[] { instrument, dateEst, cb, null, null });
+            try
+            {
+                requestMethod.Invoke(hdsClient, new object[] { instrument, dateEst, cb, null, null });
+            }
+            catch
+            {
+                reg.Dispose();
+                throw;
+            }
             return tcs.Task;
         }
 
