@@ -2057,6 +2057,11 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
                 return;
             }
 
+            if (settings.To.Date < settings.From.Date) {
+                AppendLog(LogLevel.Error, "—", "—", "End date is before start date.");
+                return;
+            }
+
             // Per-instrument status: blank prior-session results so a re-click
             // starts fresh, then mark the checked ones as queued (DaysTotal =
             // inclusive date span of the range).
@@ -2077,11 +2082,6 @@ namespace NinjaTrader.NinjaScript.AddOns.LanmeVex.ReplayDownloader
                     it.Status     = SelectedInstrument.RunStatus.Idle;
                     it.StatusText = "";
                 }
-            }
-
-            if (settings.To.Date < settings.From.Date) {
-                AppendLog(LogLevel.Error, "—", "—", "End date is before start date.");
-                return;
             }
 
             // Free-tier gate: refuse loudly and open the license window so
